@@ -16,7 +16,7 @@ namespace LightUpYourWorld.Tests {
         /// A new world with the default config, its lights found, after these lines.
         /// </summary>
         internal static World Start(params string[] lines) {
-            File.Delete(Config);
+            if (File.Exists(Config)) File.Delete(Config);
             var world = new World();
             world.Do("wait 0.1");
             world.Do(lines);
