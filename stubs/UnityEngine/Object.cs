@@ -134,7 +134,7 @@ namespace UnityEngine {
 
     public class Behaviour : Component {
         private bool isEnabled = true;
-        public bool isActiveAndEnabled { get { return isEnabled && gameObject.activeInHierarchy; } }
+        internal bool isActiveAndEnabled { get { return isEnabled && gameObject.activeInHierarchy; } }
         public bool enabled {
             get { return isEnabled; }
             set {
@@ -180,7 +180,7 @@ namespace UnityEngine {
         private Transform parentTransform;
         private Vector3 localPosition;
 
-        public Transform parent { get { return parentTransform; } set { SetParent(value); } }
+        public Transform parent { get { return parentTransform; } }
         public int childCount { get { return children.Count; } }
         public int hierarchyCount { get { return 1 + children.Sum(c => c.hierarchyCount); } }
         public Vector3 position {

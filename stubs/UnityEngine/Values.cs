@@ -16,7 +16,6 @@ namespace UnityEngine {
         public static bool operator !=(Color x, Color y) { return !(x == y); }
         public override bool Equals(object other) { return other is Color && this == (Color)other; }
         public override int GetHashCode() { return r.GetHashCode() ^ g.GetHashCode() << 2 ^ b.GetHashCode() >> 2 ^ a.GetHashCode() >> 1; }
-        public override string ToString() { return string.Format("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a); }
 
         internal static Color Lerp(Color x, Color y, float t) {
             t = Mathf.Clamp01(t);
@@ -141,8 +140,8 @@ namespace UnityEngine {
         private GradientColorKey[] colours = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public GradientMode mode { get; set; }
-        public GradientColorKey[] colorKeys { get { return (GradientColorKey[])colours.Clone(); } set { SetKeys(value, alphas); } }
-        public GradientAlphaKey[] alphaKeys { get { return (GradientAlphaKey[])alphas.Clone(); } set { SetKeys(colours, value); } }
+        public GradientColorKey[] colorKeys { get { return (GradientColorKey[])colours.Clone(); } }
+        public GradientAlphaKey[] alphaKeys { get { return (GradientAlphaKey[])alphas.Clone(); } }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) {
             colours = (GradientColorKey[])colorKeys.Clone();
