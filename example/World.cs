@@ -45,9 +45,9 @@ namespace Example {
             Localization.instance.m_translations["piece_groundtorch"] = "Standing torch";
             Localization.instance.m_translations["piece_lamp"] = "Lamp";
             Localization.instance.m_translations["piece_lantern"] = "Lantern";
-            var wood = new GameObject("Wood");
-            wood.SetActive(false);
-            this.wood = wood.AddComponent<ItemDrop>();
+            var woodItem = new GameObject("Wood");
+            woodItem.SetActive(false);
+            wood = woodItem.AddComponent<ItemDrop>();
             var player = new GameObject("Player");
             Player = player.AddComponent<Player>();
             player.AddComponent<PlayerController>();
@@ -108,8 +108,10 @@ namespace Example {
         /// </summary>
         internal void Frame(IEnumerable<string> held = null, Vector2 left = default(Vector2), Vector2 right = default(Vector2)) {
             var names = held != null ? held.ToList() : new List<string>();
+            var keys = new List<KeyCode>();
             KeyCode key;
-            Input.Hold(names.Where(n => Enum.TryParse(n, out key)).Select(n => (KeyCode)Enum.Parse(typeof(KeyCode), n)));
+            foreach (string name in names) if (IsKey(name, out key)) keys.Add(key);
+            Input.Hold(keys);
             ZInput.Hold(names.Where(n => ZInput.instance.m_labels.ContainsKey(n)), left.x, left.y, right.x, right.y);
             Engine.Frame(Step);
         }
@@ -118,9 +120,13 @@ namespace Example {
             for (int i = Math.Max(1, (int)Math.Round(seconds / Step)); i > 0; i--) Frame(held, left, right);
         }
 
+        private static bool IsKey(string name, out KeyCode key) {
+            return Enum.TryParse(name, out key) && char.IsLetter(name[0]) && !name.Contains(",");
+        }
+
         private static bool IsName(string name) {
             KeyCode key;
-            return Enum.TryParse(name, out key) && !char.IsDigit(name[0]) || ZInput.instance.m_labels.ContainsKey(name);
+            return IsKey(name, out key) || ZInput.instance.m_labels.ContainsKey(name);
         }
 
         /// <summary>

@@ -51,8 +51,8 @@ namespace UnityEngine {
             var before = Behaviours().Where(b => b.isActiveAndEnabled).ToList();
             activeSelf = value;
             foreach (MonoBehaviour behaviour in Behaviours()) {
-                if (value && behaviour.gameObject.activeInHierarchy) behaviour.Wake();
-                if (before.Contains(behaviour) != behaviour.isActiveAndEnabled) behaviour.Send(value ? "OnEnable" : "OnDisable");
+                if (!behaviour.awake) { if (behaviour.gameObject.activeInHierarchy) behaviour.Wake(); }
+                else if (before.Contains(behaviour) != behaviour.isActiveAndEnabled) behaviour.Send(value ? "OnEnable" : "OnDisable");
             }
         }
 
