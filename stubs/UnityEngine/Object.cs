@@ -224,6 +224,7 @@ namespace UnityEngine {
     /// </summary>
     public static class Engine {
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        private static readonly Dictionary<Type, int> Orders = new Dictionary<Type, int>();
         private static Event pending;
 
         /// <summary>
@@ -234,12 +235,16 @@ namespace UnityEngine {
             Time.unscaledDeltaTime = seconds;
             Time.unscaledTime += seconds;
             foreach (MonoBehaviour behaviour in Live()) if (behaviour && !behaviour.started && behaviour.isActiveAndEnabled) { behaviour.started = true; behaviour.Send("Start"); }
-            foreach (MonoBehaviour behaviour in Live()) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Send("Update");
-            foreach (MonoBehaviour behaviour in Live()) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Send("LateUpdate");
+            SendAll("Update");
+            SendAll("LateUpdate");
             Event.current = pending ?? new Event { type = EventType.Repaint };
             pending = null;
             GUI.BeginFrame();
-            foreach (MonoBehaviour behaviour in Live()) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Send("OnGUI");
+            SendAll("OnGUI");
+        }
+
+        private static void SendAll(string message) {
+            foreach (MonoBehaviour behaviour in Live()) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Send(message);
         }
 
         /// <summary>
@@ -262,8 +267,12 @@ namespace UnityEngine {
         }
 
         private static int Order(Type type) {
-            var attribute = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder));
-            return attribute != null ? attribute.order : 0;
+            int order;
+            if (!Orders.TryGetValue(type, out order)) {
+                var attribute = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder));
+                Orders[type] = order = attribute != null ? attribute.order : 0;
+            }
+            return order;
         }
     }
 }
