@@ -12,19 +12,23 @@ namespace Example {
     internal sealed class World {
         internal const float Step = 1f / 60f;
         internal const string Help = "Commands, one a line:\n" +
-            "  look NAME | look none          what the player looks at (torch, lamp, lantern, warded torch)\n" +
+            "  look NAME | look none          what the player looks at (torch, lamp, lantern, warded torch, campfire)\n" +
             "  NAMES                          keys (G, Return, Tab, ...) or buttons (JoyUse, JoyLBumper, ...), joined by +, pressed for a frame\n" +
             "  hold NAMES SECONDS             the same, held\n" +
             "  stick left|right X Y SECONDS   a stick held that far\n" +
             "  click X Y | drag X1 Y1 X2 Y2   the mouse, in screen coordinates\n" +
             "  move X Y Z | hit DAMAGE        the player's position; damage to the player\n" +
-            "  gamepad on|off | wait SECONDS";
+            "  gamepad on|off | wait SECONDS\n" +
+            "  peer NAME RRGGBB               another player saves that Light colour on the piece\n" +
+            "  unload                         the loader's object is destroyed, as when the game closes";
         private static readonly Dictionary<string, Vector3> Places = new Dictionary<string, Vector3> {
             { "torch", new Vector3(2f, 0f, 0f) }, { "lamp", new Vector3(-2f, 0f, 0f) },
-            { "lantern", new Vector3(0f, 0f, 3f) }, { "warded torch", new Vector3(30f, 0f, 0f) }
+            { "lantern", new Vector3(0f, 0f, 3f) }, { "warded torch", new Vector3(30f, 0f, 0f) },
+            { "campfire", new Vector3(0f, 0f, -3f) }
         };
         private static readonly Dictionary<string, string> Names = new Dictionary<string, string> {
-            { "torch", "piece_groundtorch" }, { "lamp", "piece_lamp" }, { "lantern", "piece_lantern" }, { "warded torch", "piece_groundtorch" }
+            { "torch", "piece_groundtorch" }, { "lamp", "piece_lamp" }, { "lantern", "piece_lantern" }, { "warded torch", "piece_groundtorch" },
+            { "campfire", "piece_firepit" }
         };
         internal readonly Player Player;
         internal readonly Hud Hud;
@@ -45,6 +49,7 @@ namespace Example {
             Localization.instance.m_translations["piece_groundtorch"] = "Standing torch";
             Localization.instance.m_translations["piece_lamp"] = "Lamp";
             Localization.instance.m_translations["piece_lantern"] = "Lantern";
+            Localization.instance.m_translations["piece_firepit"] = "Campfire";
             var woodItem = new GameObject("Wood");
             woodItem.SetActive(false);
             wood = woodItem.AddComponent<ItemDrop>();
@@ -63,18 +68,22 @@ namespace Example {
         }
 
         /// <summary>
-        /// A piece as its prefab wakes: the network view, the children, the piece last. A prefab
-        /// stays inactive, so nothing on it wakes.
+        /// A piece as its prefab holds it: the network view, the children, the piece last, woken
+        /// once built. A prefab stays inactive, so nothing on it wakes.
         /// </summary>
         private GameObject Place(string name, bool prefab) {
             var root = new GameObject(name);
-            if (prefab) root.SetActive(false);
+            root.SetActive(false);
             root.transform.position = Places[name];
             root.AddComponent<ZNetView>();
             if (name == "lantern") root.AddComponent<Ship>();
             Child(root, "light").AddComponent<Light>().color = name == "lamp" ? new Color(1f, 0.9f, 0.7f) : new Color(1f, 0.55f, 0.2f);
+            if (name.EndsWith("torch") || name == "campfire") {
+                Fireplace fire = root.AddComponent<Fireplace>();
+                fire.m_fuelItem = wood;
+                if (name == "campfire") fire.m_startFuel = 0f;
+            }
             if (name.EndsWith("torch")) {
-                root.AddComponent<Fireplace>().m_fuelItem = wood;
                 var texture = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "flame_tex" };
                 texture.SetPixels32(Enumerable.Repeat(new Color32(230, 120, 40, 255), 16).ToArray());
                 var flame = new Material(Shader.Find("Custom/Flame")) { name = "fire_torch" };
@@ -93,6 +102,7 @@ namespace Example {
                 particles.Emit(8);
             }
             root.AddComponent<Piece>().m_name = "$" + Names[name];
+            root.SetActive(!prefab);
             return root;
         }
 
@@ -176,6 +186,8 @@ namespace Example {
                     if (points == 2) { Engine.Mouse(EventType.MouseDrag, new Vector2(n[3], n[4])); Frame(); }
                     Engine.Mouse(EventType.MouseUp, new Vector2(n[points * 2 - 1], n[points * 2]));
                     Frame();
+                    // The engine repaints after an event.
+                    Frame();
                     return true;
                 case "move":
                     if (!Numbers(n, 1, 3)) return false;
@@ -192,6 +204,23 @@ namespace Example {
                     ZInput.m_gamepadActive = rest == "on";
                     Frame();
                     return true;
+                case "peer":
+                    // Another player's copy of the plug-in saves a steady colour, owning the ZDO.
+                    string piece = string.Join(" ", words.Skip(1).Take(words.Length - 2));
+                    int rgb;
+                    if (!Pieces.ContainsKey(piece) || words[words.Length - 1].Length != 6 ||
+                        !int.TryParse(words[words.Length - 1], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out rgb)) return false;
+                    ZDO zdo = Pieces[piece].GetComponent<ZNetView>().GetZDO();
+                    zdo.m_owner = ZNet.LocalPeer + 1;
+                    zdo.Set(LightColour.SaveKey, LightColour.Pack((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb));
+                    zdo.Set("LightUpYourWorld.Effect", 0);
+                    Frame();
+                    return true;
+                case "unload":
+                    if (words.Length != 1) return false;
+                    UnityEngine.Object.Destroy(Loader);
+                    Frame();
+                    return true;
                 case "wait":
                     if (!Numbers(n, 1, 1)) return false;
                     Frames(n[1]);
@@ -204,13 +233,16 @@ namespace Example {
         }
 
         /// <summary>
-        /// What the player sees: the crosshair, the last message, the menu while open, and each
-        /// piece's light, flame and fire.
+        /// What the player sees: the crosshair, the last message, the cursor, position and hotbar
+        /// slot, the menu while open, and each piece's light, flame and fire.
         /// </summary>
         internal string Report() {
             var text = new StringBuilder();
+            Vector3 at = Player.transform.position;
             text.AppendLine("crosshair: " + Hud.m_hoverText.Replace("\n", " | "));
             text.AppendLine("message: " + Player.m_lastMessage);
+            text.AppendLine("cursor: " + Cursor.lockState + (Cursor.visible ? ", shown" : ", hidden") + "; position " +
+                string.Join(" ", new[] { at.x, at.y, at.z }.Select(v => v.ToString("0.00", CultureInfo.InvariantCulture))) + "; hotbar slot " + (Hotbar.m_selected + 1));
             text.AppendLine(GUI.Drawn.Count > 0 ? "menu:" : "menu: closed");
             foreach (GUIDraw draw in GUI.Drawn.Where(d => d.Kind != "texture"))
                 text.AppendLine("  " + draw.Kind + " \"" + draw.Text.Replace("\n", " | ") + "\"" + (draw.Enabled ? "" : " (disabled)") + " " + draw.Screen);

@@ -42,8 +42,8 @@ namespace LightUpYourWorld.Tests {
             return world.Pieces[piece].transform.GetComponentInChildren<Light>(true).color;
         }
 
-        internal static ZDO Zdo(this World world, string piece = "torch") {
-            return world.Pieces[piece].GetComponent<ZNetView>().GetZDO();
+        internal static ZDO Zdo(this World world) {
+            return world.Pieces["torch"].GetComponent<ZNetView>().GetZDO();
         }
 
         internal static int Saved(this World world, string key = "Colour") {

@@ -19,7 +19,7 @@ namespace LightUpYourWorld.Tests {
             Assert.Contains("OpenColourMenu = G", File.ReadAllText(Play.Config));
             world.Do("hold DownArrow 1", "Return");
             Assert.NotEqual(Play.Original, world.Light());
-            UnityEngine.Object.Destroy(world.Loader);
+            world.Do("unload");
             Assert.Equal(Play.Original, world.Light());
             Assert.False(Harmony.HasAnyPatches(LightUpYourWorldPlugin.PluginId));
         }
@@ -207,15 +207,13 @@ namespace LightUpYourWorld.Tests {
         [Fact]
         public void FueledFireKeepsItsFuelWhileAnEmptyOneStaysOut() {
             World world = Play.Start();
-            Fireplace torch = world.Pieces["torch"].GetComponent<Fireplace>(), warded = world.Pieces["warded torch"].GetComponent<Fireplace>();
-            torch.m_secPerFuel = warded.m_secPerFuel = 1f;
-            world.Zdo("warded torch").Set(ZDOVars.s_fuel, 0f);
-            world.Zdo("warded torch").Set(PermanentFire.FuelKey, 0f);
+            Fireplace torch = world.Pieces["torch"].GetComponent<Fireplace>();
+            torch.m_secPerFuel = 1f;
             world.Do("wait 2");
             Assert.Equal(3f, world.Fuel("torch"));
             Assert.True(torch.IsBurning());
             Assert.False(torch.m_infiniteFuel);
-            Assert.False(warded.IsBurning());
+            Assert.False(world.Pieces["campfire"].GetComponent<Fireplace>().IsBurning());
             world.Zdo().Set(ZDOVars.s_fuel, 0f);
             world.Do("wait 0.1");
             Assert.Equal(3f, world.Fuel("torch"));
@@ -223,20 +221,14 @@ namespace LightUpYourWorld.Tests {
 
         [Fact]
         public void AnotherPeersColourShowsUnlessAPreviewIsPending() {
-            World world = Play.Start();
-            world.Zdo().m_owner = 2;
-            world.Zdo().Set("LightUpYourWorld.Colour", LightColour.Pack(0, 0, 255));
-            world.Do("wait 0.3");
+            World world = Play.Start("peer torch 0000FF", "wait 0.3");
             Assert.Equal(new Color(0f, 0f, 1f), world.Light());
-            world.Do("look torch", "G", "wait 0.35");
-            world.Zdo().Set("LightUpYourWorld.Colour", LightColour.Pack(255, 0, 0));
-            world.Do("wait 0.3");
+            world.Do("look torch", "G", "wait 0.35", "peer torch FF0000", "wait 0.3");
             Assert.Equal(new Color(1f, 0f, 0f), world.Light());
             Assert.Contains(GUI.Drawn, d => d.Kind == "texture" && d.Color == new Color(1f, 0f, 0f));
             world.Do("hold DownArrow 1");
             Color preview = world.Light();
-            world.Zdo().Set("LightUpYourWorld.Colour", LightColour.Pack(0, 255, 0));
-            world.Do("wait 0.3");
+            world.Do("peer torch 00FF00", "wait 0.3");
             Assert.Equal(preview, world.Light());
             Assert.True(Play.Shows("Unsaved Light preview"));
         }
