@@ -210,7 +210,7 @@ namespace Example {
                     int rgb;
                     if (!Pieces.ContainsKey(piece) || words[words.Length - 1].Length != 6 ||
                         !int.TryParse(words[words.Length - 1], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out rgb)) return false;
-                    ZDO zdo = Pieces[piece].GetComponent<ZNetView>().GetZDO();
+                    ZDO zdo = Zdo(piece);
                     zdo.m_owner = ZNet.LocalPeer + 1;
                     zdo.Set(LightColour.SaveKey, LightColour.Pack((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb));
                     zdo.Set("LightUpYourWorld.Effect", 0);
@@ -265,7 +265,9 @@ namespace Example {
             return text.ToString().TrimEnd();
         }
 
-        internal float Fuel(string piece) { return Pieces[piece].GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel, 0f); }
+        internal ZDO Zdo(string piece) { return Pieces[piece].GetComponent<ZNetView>().GetZDO(); }
+
+        internal float Fuel(string piece) { return Zdo(piece).GetFloat(ZDOVars.s_fuel, 0f); }
 
         internal static string Hex(Color colour) {
             Color32 c = colour;

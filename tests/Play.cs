@@ -42,12 +42,8 @@ namespace LightUpYourWorld.Tests {
             return world.Pieces[piece].transform.GetComponentInChildren<Light>(true).color;
         }
 
-        internal static ZDO Zdo(this World world) {
-            return world.Pieces["torch"].GetComponent<ZNetView>().GetZDO();
-        }
-
         internal static int Saved(this World world, string key = "Colour") {
-            return world.Zdo().GetInt("LightUpYourWorld." + key);
+            return world.Zdo("torch").GetInt("LightUpYourWorld." + key);
         }
 
         /// <summary>

@@ -214,7 +214,7 @@ namespace LightUpYourWorld.Tests {
             Assert.True(torch.IsBurning());
             Assert.False(torch.m_infiniteFuel);
             Assert.False(world.Pieces["campfire"].GetComponent<Fireplace>().IsBurning());
-            world.Zdo().Set(ZDOVars.s_fuel, 0f);
+            world.Zdo("torch").Set(ZDOVars.s_fuel, 0f);
             world.Do("wait 0.1");
             Assert.Equal(3f, world.Fuel("torch"));
         }
