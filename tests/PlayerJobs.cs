@@ -52,6 +52,11 @@ namespace LightUpYourWorld.Tests {
             Assert.False(Play.MenuOpen);
             world.Do("H");
             Assert.True(Play.MenuOpen);
+            // A key the loader can't read keeps G.
+            File.WriteAllText(Play.Config, "[Controls]\nOpenColourMenu = F13\n");
+            world = new World();
+            world.Do("wait 0.1", "look torch", "G");
+            Assert.True(Play.MenuOpen);
             File.Delete(Play.Config);
         }
 

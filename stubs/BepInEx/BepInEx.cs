@@ -49,7 +49,7 @@ namespace BepInEx.Configuration {
 
         /// <summary>
         /// Reads the entry from the file; a missing file or key gets the entry written there with
-        /// its description and default.
+        /// its description and default, and a value that can't be read keeps the default.
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
             List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
@@ -62,7 +62,7 @@ namespace BepInEx.Configuration {
                 end = i;
                 int equals = line.IndexOf('=');
                 if (line.StartsWith("#") || equals < 0 || line.Substring(0, equals).Trim() != key) continue;
-                return new ConfigEntry<T>(Parse<T>(line.Substring(equals + 1).Trim()));
+                return new ConfigEntry<T>(Parse(line.Substring(equals + 1).Trim(), defaultValue));
             }
             var entry = new List<string> { "", "## " + description, key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture) };
             if (end < 0) {
@@ -75,9 +75,11 @@ namespace BepInEx.Configuration {
             return new ConfigEntry<T>(defaultValue);
         }
 
-        private static T Parse<T>(string text) {
-            if (typeof(T).IsEnum) return (T)Enum.Parse(typeof(T), text, true);
-            return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        private static T Parse<T>(string text, T defaultValue) {
+            try {
+                if (typeof(T).IsEnum) return (T)Enum.Parse(typeof(T), text, true);
+                return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            } catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException) { return defaultValue; }
         }
     }
 
