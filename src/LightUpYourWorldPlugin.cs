@@ -200,11 +200,11 @@ namespace LightUpYourWorld {
             else if (Input.GetKeyDown(KeyCode.RightArrow) || ZInput.GetButtonDown("JoyDPadRight")) move = 1;
             else if (Input.GetKeyDown(KeyCode.UpArrow) || ZInput.GetButtonDown("JoyDPadUp")) move = -2;
             else if (Input.GetKeyDown(KeyCode.DownArrow) || ZInput.GetButtonDown("JoyDPadDown")) move = 2;
-            // Adding 10 before the modulo keeps the index in 0..9 when moving back from slot 0,
-            // e.g. (0 - 2 + 10) % 10 = 8.
-            if (move != 0) favouriteSlot = (favouriteSlot + move + 10) % 10;
+            // Adding Slots before the modulo keeps the index in range when moving back from slot
+            // 0, e.g. (0 - 2 + 10) % 10 = 8.
+            if (move != 0) favouriteSlot = (favouriteSlot + move + LightFavourites.Slots) % LightFavourites.Slots;
             else if (direction != 0 && (direction != favouriteDirection || Time.unscaledTime >= favouriteRepeat)) {
-                favouriteSlot = (favouriteSlot + direction + 10) % 10;
+                favouriteSlot = (favouriteSlot + direction + LightFavourites.Slots) % LightFavourites.Slots;
                 // A new stick direction waits 0.4 s before repeating; holding the same direction
                 // then repeats every 0.18 s.
                 favouriteRepeat = Time.unscaledTime + (direction != favouriteDirection ? 0.4f : 0.18f);
@@ -394,7 +394,7 @@ namespace LightUpYourWorld {
         private void DrawFavourites() {
             GUI.Label(new Rect(10f, 20f, 260f, 45f), "Favourite colours", heading);
             GUI.Label(new Rect(15f, 76f, 250f, 55f), controller ? (favouritesMode ? "Choose a slot" : "Y · Open favourites") : "10 slots saved with your character", centered);
-            for (int slot = 0; slot < 10; slot++) {
+            for (int slot = 0; slot < LightFavourites.Slots; slot++) {
                 Rect box = new Rect(20f + slot % 2 * 125f, 120f + slot / 2 * 64f, 115f, 56f);
                 bool hasFavourite = LightFavourites.TryGet(Player.m_localPlayer, slot, out Color favourite);
                 Color old = GUI.color; GUI.color = slot == favouriteSlot ? new Color(1f, .72f, .15f) : new Color(.4f, .43f, .46f);
