@@ -131,7 +131,7 @@ namespace LightUpYourWorld
             Ready ? LightColour.Normalize(view.GetZDO().GetInt("LightUpYourWorld.Flame")) : 0;
 
         internal bool Ready => initialized && view && view.IsValid() && originals.Count > 0;
-        internal int Saved => Ready ? LightColour.Normalize(view.GetZDO().GetInt("LightUpYourWorld.Colour")) : 0;
+        internal int Saved => Ready ? LightColour.Normalize(view.GetZDO().GetInt(LightColour.SaveKey)) : 0;
         internal string DisplayName => piece ? LightUpYourWorldPlugin.Localize(piece.m_name) : "Light";
         internal Color OriginalColour
         {
@@ -406,7 +406,7 @@ namespace LightUpYourWorld
             if (!LightColour.IsValid(colour) || !CanEdit(Player.m_localPlayer, true)) return false;
             view.ClaimOwnership();
             if (!view.IsOwner()) return false;
-            view.GetZDO().Set("LightUpYourWorld.Colour", colour);
+            view.GetZDO().Set(LightColour.SaveKey, colour);
             view.GetZDO().Set("LightUpYourWorld.Effect", colour == 0 ? 0 : LightAnimation.Normalize(effect));
             // saved is set straight away so the tick below shows the committed colour before the
             // next read of shared data.
