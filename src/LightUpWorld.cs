@@ -97,7 +97,7 @@ namespace LightUpYourWorld {
                 }
             }
             entry.users++;
-            return entry.copy ? (Texture)entry.copy : original;
+            return entry.copy ? entry.copy : original;
         }
 
         internal static void Release(Texture original) {
@@ -137,7 +137,7 @@ namespace LightUpYourWorld {
             // Argument 0 is the Hud instance, so argument 1 is the first declared parameter;
             // Append takes the hover text and then this value, in stack order.
             list.Insert(call + 1, new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1)); // Patched method parameter Player.
-            list.Insert(call + 2, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(NativeLightPrompt), nameof(Append), null, null)));
+            list.Insert(call + 2, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(NativeLightPrompt), nameof(Append))));
             return list;
         }
 

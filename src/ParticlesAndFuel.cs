@@ -220,7 +220,7 @@ namespace LightUpYourWorld {
                 // The seed gives each particle a repeatable sample point from 0 to 1, so it keeps
                 // the same native colour across calls: seed 32768 gives about 0.5. With no seed
                 // property, 0.5 is used.
-                float t = seed == null ? .5f : (float)((uint)seed.GetValue(particle, null) % 65536u) / 65535f;
+                float t = seed == null ? .5f : ((uint)seed.GetValue(particle, null) % 65536u) / 65535f;
                 // When the start colour cannot be evaluated, the particle's current colour is the
                 // base, even if it was already tinted.
                 Color original = evaluate == null ? (Color)current : (Color)evaluate.Invoke(lifetime.original, new object[] { t, t });
