@@ -335,9 +335,9 @@ namespace LightUpYourWorld {
             GUI.color = Color.white; GUI.BeginGroup(menuPanel);
             DrawMenu();
             GUI.EndGroup();
-            var favoritePanel = new Rect(20f, (screenHeight - 750f) / 2f, 280f, 750f);
-            GUI.color = new Color(0.065f, 0.080f, 0.10f, 0.98f); GUI.DrawTexture(favoritePanel, Texture2D.whiteTexture);
-            GUI.color = Color.white; GUI.BeginGroup(favoritePanel);
+            var favouritePanel = new Rect(20f, (screenHeight - 750f) / 2f, 280f, 750f);
+            GUI.color = new Color(0.065f, 0.080f, 0.10f, 0.98f); GUI.DrawTexture(favouritePanel, Texture2D.whiteTexture);
+            GUI.color = Color.white; GUI.BeginGroup(favouritePanel);
             DrawFavourites();
             GUI.EndGroup();
             GUI.color = oldColor; GUI.matrix = oldMatrix;
